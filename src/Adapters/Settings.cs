@@ -53,9 +53,49 @@ internal sealed class Settings
     public bool IsUninstallPrep => _uninstallPrep.Value;
 
     /// <summary>What the tables get now; the game's own values while uninstall prep is on.</summary>
-    public TableSettings Current() => IsUninstallPrep ? TableSettings.GameDefaults
-        : new TableSettings(_carryWeight.Value, _itemWeight.Value, Overweight.Parse(_overweight.Value),
+    public TableSettings Current() => IsUninstallPrep ? TableSettings.GameDefaults : Saved();
+
+    /// <summary>The player's settings as saved, whether or not uninstall prep is on.</summary>
+    public TableSettings Saved() =>
+        new(_carryWeight.Value, _itemWeight.Value, Overweight.Parse(_overweight.Value),
             _slowFrom.Value, _slowBy.Value, _grids, _items);
+
+    /// <summary>Why a file's rules are not used; empty when both were read.</summary>
+    public List<string> Problems { get; } = [];
+
+    /// <summary>Saves the page's grid rules to the grids file, when they parse.</summary>
+    public bool SaveGrids(string json, out string error)
+    {
+        if (!Write<Inventories>(_gridsPath, json, Inventories.TryParse, out var grids, out error)) return false;
+        _grids = grids;
+        return true;
+    }
+
+    /// <summary>Saves the page's item rules to the items file, when they parse.</summary>
+    public bool SaveItems(string json, out string error)
+    {
+        if (!Write<Items>(_itemsPath, json, Items.TryParse, out var items, out error)) return false;
+        _items = items;
+        return true;
+    }
+
+    /// <summary>Writes the rules as the file holds them, then asks for them to be applied.</summary>
+    private bool Write<T>(string path, string json, Parser<T> parse, out T value, out string error)
+    {
+        if (!parse(json, out value, out error)) return false;
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, json);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            error = e.Message;
+            return false;
+        }
+        LiveApply.Request();
+        return true;
+    }
 
     /// <summary>The file's rules; a missing file gives none, an unreadable one is logged and gives none.</summary>
     private T Read<T>(string path, Parser<T> parse, T none)
@@ -64,9 +104,15 @@ internal sealed class Settings
         try
         {
             if (parse(File.ReadAllText(path), out var value, out var error)) return value;
-            _log($"{path} was not read, its rules are not used: {error}");
+            Problem($"{path} was not read, its rules are not used: {error}");
         }
-        catch (IOException e) { _log($"{path} could not be read, its rules are not used: {e.Message}"); }
+        catch (IOException e) { Problem($"{path} could not be read, its rules are not used: {e.Message}"); }
         return none;
+    }
+
+    private void Problem(string text)
+    {
+        Problems.Add(text);
+        _log(text);
     }
 }

@@ -78,3 +78,22 @@ public static class LiveSettings
         entry.SettingChanged += (_, _) => apply(entry.Value);
     }
 }
+
+/// <summary>Runs scripts in the settings page; this stand-in keeps each one in order instead.</summary>
+public static class PageScripts
+{
+    private static readonly List<string> Scripts = [];
+
+    /// <summary>Every script run so far, oldest first.</summary>
+    public static IReadOnlyList<string> Ran
+    {
+        get { lock (Scripts) return [.. Scripts]; }
+    }
+
+    /// <summary>Runs <paramref name="script"/> in the page; an empty one is refused.</summary>
+    public static void Run(string script)
+    {
+        if (string.IsNullOrWhiteSpace(script)) throw new ArgumentException("no script to run", nameof(script));
+        lock (Scripts) Scripts.Add(script);
+    }
+}
