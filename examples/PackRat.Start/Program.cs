@@ -7,11 +7,11 @@ using ExiledToolkit.Web;
 using GameCore.HotUpdate;
 using GameCore.HotUpdate.Battle.Logic;
 using PackRat;
+using PackRat.Core;
 using UnityEngine;
 
 const int PlayerBag = 7, Box = BuildComponent.DoorBoxBagId, BigItem = 3, SmallItem = 4;
 const long Player = 1;
-const string Page = "slmod|packrat|";
 int toastsSeen = 0, scriptsSeen = 0;
 
 // The player's BepInEx config folder, holding the settings an earlier run saved.
@@ -58,12 +58,12 @@ Console.WriteLine($"   the player's bag may now hold {bag._Burden_k__BackingFiel
 
 Step("5. The settings page sends its commands, each answered by a script or a log line;");
 Console.WriteLine("   the saved sizes are applied live: the bag shrinks to 1x1, item 1 no longer fits and is moved");
-PageInbox.Post(Page + "load");
-PageInbox.Post(Page + "load|data");
-PageInbox.Post(Page + "noscript");
-PageInbox.Post(Page + "grids|save|{\"rows\":{\"7\":{\"w\":1,\"h\":1}}}");
-PageInbox.Post(Page + "items|save|{\"ids\":{\"3\":{\"size\":[1,2]}}}");
-PageInbox.Post(Page + "items|save|{\"ids\":{\"3\":");
+PageInbox.Post(PageCommand.Prefix + "load");
+PageInbox.Post(PageCommand.Prefix + "load|data");
+PageInbox.Post(PageCommand.Prefix + "noscript");
+PageInbox.Post(PageCommand.Prefix + "grids|save|{\"rows\":{\"7\":{\"w\":1,\"h\":1}}}");
+PageInbox.Post(PageCommand.Prefix + "items|save|{\"ids\":{\"3\":{\"size\":[1,2]}}}");
+PageInbox.Post(PageCommand.Prefix + "items|save|{\"ids\":{\"3\":");
 Frames(1);
 News();
 Bags();

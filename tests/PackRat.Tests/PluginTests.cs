@@ -14,6 +14,7 @@ namespace PackRat.Tests;
 [Collection("Game")]
 public sealed class PluginTests : IDisposable
 {
+    static readonly string Guid = typeof(Plugin).GetCustomAttribute<BepInPlugin>()!.GUID;
     readonly List<string> _log = [];
     Plugin? _plugin;
 
@@ -21,8 +22,7 @@ public sealed class PluginTests : IDisposable
     Plugin Start(string config = "")
     {
         Paths.ConfigPath = Directory.CreateTempSubdirectory("packrat").FullName;
-        var guid = typeof(Plugin).GetCustomAttribute<BepInPlugin>()!.GUID;
-        File.WriteAllText(Path.Combine(Paths.ConfigPath, guid + ".cfg"), "[Pack Rat]\n" + config);
+        File.WriteAllText(Path.Combine(Paths.ConfigPath, Guid + ".cfg"), "[Pack Rat]\n" + config);
         _plugin = new Plugin();
         _plugin.Log.LogEvent += (_, e) => _log.Add(e.Data.ToString()!);
         _plugin.Load();
@@ -33,8 +33,7 @@ public sealed class PluginTests : IDisposable
     public void Dispose()
     {
         if (_plugin == null) return;
-        var guid = typeof(Plugin).GetCustomAttribute<BepInPlugin>()!.GUID;
-        new Harmony(guid).UnpatchAll(guid);
+        new Harmony(Guid).UnpatchAll(Guid);
         Overflow.Done -= Handler("AfterLoad");
         LiveApply.Moved -= Handler("AfterChange");
         LiveApply.Settings = () => null;
