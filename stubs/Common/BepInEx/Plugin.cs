@@ -25,7 +25,19 @@ namespace BepInEx.Logging
 
     public sealed record LogEventArgs(object Data, LogLevel Level, ManualLogSource Source);
 
-    /// <summary>A named log; each line goes to the console and to LogEvent's listeners.</summary>
+    /// <summary>Receives the lines of every log source.</summary>
+    public interface ILogListener
+    {
+        void LogEvent(object sender, LogEventArgs eventArgs);
+    }
+
+    public static class Logger
+    {
+        public static List<ILogListener> Listeners { get; } = [];
+    }
+
+    /// <summary>A named log; each line goes to the console, to LogEvent's listeners and to
+    /// <see cref="Logger.Listeners"/>.</summary>
     public sealed class ManualLogSource(string sourceName)
     {
         public string SourceName { get; } = sourceName;
@@ -38,7 +50,9 @@ namespace BepInEx.Logging
         private void Log(LogLevel level, object data)
         {
             Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
-            LogEvent?.Invoke(this, new LogEventArgs(data, level, this));
+            var line = new LogEventArgs(data, level, this);
+            LogEvent?.Invoke(this, line);
+            lock (Logger.Listeners) foreach (var listener in Logger.Listeners.ToArray()) listener.LogEvent(this, line);
         }
     }
 }
