@@ -83,7 +83,7 @@ namespace PackRat
                         if (n > 0) { done += n; used.Add(c); }
                     }
                 }
-                // New slots open only in chests that already hold the same type, a stack at most each.
+                // New slots open only in chests that already hold the same type, each up to one full stack.
                 if (_cfg.AllowNewSlots.Value)
                     foreach (var c in chests)
                     {
