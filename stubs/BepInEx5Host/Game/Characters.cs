@@ -14,7 +14,7 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
-    protected readonly Inventory m_inventory = new("Inventory", 8, 4);
+    protected readonly Inventory m_inventory = new(8, 4);
 
     public Inventory GetInventory() => m_inventory;
 }

@@ -49,14 +49,13 @@ public class ItemDrop : MonoBehaviour
     }
 }
 
-public class Inventory(string name, int width, int height)
+public class Inventory(int width, int height)
 {
     private readonly List<ItemDrop.ItemData> m_inventory = [];
 
     /// <summary>Called after the contents changed.</summary>
     public Action m_onChanged;
 
-    public string GetName() => name;
     public int GetWidth() => width;
     public int GetHeight() => height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;

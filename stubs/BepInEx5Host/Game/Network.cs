@@ -64,7 +64,7 @@ public class Container : MonoBehaviour
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_inventory = new Inventory("Chest", 5, 2) { m_onChanged = Save };
+        m_inventory = new Inventory(5, 2) { m_onChanged = Save };
         Save();
     }
 
