@@ -11,12 +11,18 @@ namespace UnityEngine
 
         public string name { get; set; } = "";
 
-        /// <summary>Removes a game object and its components from the scene.</summary>
+        /// <summary>Removes a game object and its components from the scene; as in Unity, each
+        /// component's OnDestroy runs first.</summary>
         public static void Destroy(Object obj)
         {
-            if (obj is not GameObject go) return;
+            if (obj is not GameObject go || go._destroyed) return;
             go._destroyed = true;
-            foreach (var component in go.Components) component._destroyed = true;
+            foreach (var component in go.Components)
+            {
+                component.GetType().GetMethod("OnDestroy", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)
+                    ?.Invoke(component, null);
+                component._destroyed = true;
+            }
             lock (GameObject.Scene) GameObject.Scene.Remove(go);
         }
 
