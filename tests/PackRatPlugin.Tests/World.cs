@@ -1,3 +1,4 @@
+using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using PackRat;
@@ -30,10 +31,27 @@ public sealed class World : IDisposable, ILogListener
     public ManualLogSource Log { get; }
     public ConfigFile Config { get; }
     internal ModConfig Cfg { get; }
-    public string ConfigDir => _dir;
+    /// <summary>The folder BepInEx gives the plug-in for its config file.</summary>
+    public string ConfigDir => Directory.CreateDirectory(Path.Combine(_dir, "config")).FullName;
     public List<string> Lines { get; } = [];
 
     internal Sorter Sorter() => new(Cfg, Log);
+
+    /// <summary>Starts the plug-in as BepInEx does, with its config in <see cref="ConfigDir"/>;
+    /// Dispose destroys it, which removes its patches.</summary>
+    public PackRat.PackRatPlugin Plugin()
+    {
+        Paths.ConfigPath = ConfigDir;
+        return Add(new GameObject("BepInEx")).AddComponent<PackRat.PackRatPlugin>();
+    }
+
+    /// <summary>The player presses <paramref name="keys"/> together in one frame, 1.5 s after the last.</summary>
+    public static void Press(params KeyCode[] keys)
+    {
+        foreach (var key in keys) Input.Press(key);
+        MonoBehaviour.RunFrame(1.5f);
+        foreach (var key in keys) Input.Release(key);
+    }
 
     /// <summary>A wooden chest <paramref name="distance"/> metres away, owned by
     /// <paramref name="owner"/> (this peer by default).</summary>
