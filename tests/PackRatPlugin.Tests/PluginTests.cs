@@ -82,4 +82,52 @@ public sealed class PluginTests : IDisposable
         Assert.True(File.Exists(legacy));
         Assert.Contains("ProtectSlots = 0", File.ReadAllText(Path.Combine(_world.ConfigDir, "Packrat.cfg")));
     }
+
+    [Fact]
+    public void Migration_never_replaces_a_current_config_and_a_failed_one_disables_the_plug_in()
+    {
+        var current = Path.Combine(_world.ConfigDir, "Packrat.cfg");
+        File.WriteAllText(Path.Combine(_world.ConfigDir, "com.yourname.packrat.cfg"), "[Sort]\nProtectSlots = 0\n");
+        File.WriteAllText(current, "[Sort]\nProtectSlots = 4\n");
+        Assert.Equal(4, _world.Plugin().Config.Bind("Sort", "ProtectSlots", 8, "").Value);
+
+        File.Delete(current);
+        Directory.CreateDirectory(current);
+
+        Assert.False(_world.Plugin().enabled);
+        Assert.Contains(_world.Lines, line => line.StartsWith("PackRat configuration migration failed; sorting disabled."));
+    }
+
+    [Fact]
+    public void The_key_starts_at_most_one_sort_a_second()
+    {
+        var chest = _world.Chest(3).GetInventory();
+        chest.AddItem(Item("wood", 1), 0, 0);
+        _world.Plugin();
+        Press(KeyCode.K);
+        Pack.AddItem(Item("wood", 5), 0, 1);
+
+        Input.Press(KeyCode.K);
+        MonoBehaviour.RunFrame(0.5f);
+        Input.Release(KeyCode.K);
+        Assert.Equal("wood:1", Contents(chest));
+        Press(KeyCode.K);
+        Assert.Equal("wood:6", Contents(chest));
+    }
+
+    [Fact]
+    public void An_ownership_pass_is_cancelled_when_the_player_moves_away_and_sorts_nothing()
+    {
+        var remote = _world.Chest(3, owner: 2);
+        remote.GetInventory().AddItem(Item("resin", 5), 0, 0);
+        Pack.AddItem(Item("resin", 20), 0, 1);
+        _world.Plugin();
+
+        Press(KeyCode.K);
+        _world.Player.transform.position = new Vector3(0, 0, 5);
+        MonoBehaviour.RunFrame(0.3f);
+
+        Assert.Equal("resin:5", Contents(remote.GetInventory()));
+        Assert.Contains("PackRat ownership pass cancelled: player moved, opened a menu or became unavailable", _world.Lines);
+    }
 }
