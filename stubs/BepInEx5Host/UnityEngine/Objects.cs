@@ -19,8 +19,7 @@ namespace UnityEngine
             go._destroyed = true;
             foreach (var component in go.Components)
             {
-                component.GetType().GetMethod("OnDestroy", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)
-                    ?.Invoke(component, null);
+                component.Call("OnDestroy");
                 component._destroyed = true;
             }
             lock (GameObject.Scene) GameObject.Scene.Remove(go);
@@ -62,8 +61,7 @@ namespace UnityEngine
         {
             var component = new T { gameObject = this };
             Components.Add(component);
-            typeof(T).GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)
-                ?.Invoke(component, null);
+            component.Call("Awake");
             return component;
         }
 
@@ -77,6 +75,12 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
 
         public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
+
+        /// <summary>Runs the component's own parameterless <paramref name="method"/>, if it has
+        /// one, as the engine calls its messages by name.</summary>
+        internal void Call(string method) =>
+            GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)
+                ?.Invoke(this, null);
     }
 
     public sealed class Transform : Component
@@ -97,20 +101,17 @@ namespace UnityEngine
         public static void RunFrame(float seconds)
         {
             Time.unscaledTime += seconds;
-            Call("Update");
+            CallAll("Update");
             GUI.BeginFrame();
-            Call("OnGUI");
+            CallAll("OnGUI");
             GUI.EndFrame();
             Input.EndFrame();
         }
 
-        private static void Call(string method)
+        private static void CallAll(string method)
         {
             foreach (var component in FindObjectsOfType<MonoBehaviour>())
-                if (component != null && component.enabled)
-                    component.GetType()
-                        .GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)
-                        ?.Invoke(component, null);
+                if (component != null && component.enabled) component.Call(method);
         }
     }
 
