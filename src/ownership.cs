@@ -42,8 +42,8 @@ namespace PackRat
         private readonly ManualLogSource _log;
         private Harmony _harmony;
         /// <summary>
-        /// _pending outlives a pass: entries go only when an answer arrives or Begin purges
-        /// destroyed chests, so late answers can still be matched. _manual holds the time of each
+        /// _pending outlives a pass: entries go when an answer arrives or Begin purges destroyed
+        /// chests and requests older than OwnershipTimeout, so late answers can still be matched. _manual holds the time of each
         /// hand interaction with a chest.
         /// </summary>
         private readonly Dictionary<Container, Request> _pending = new Dictionary<Container, Request>();
@@ -111,9 +111,10 @@ namespace PackRat
         }
         internal void Begin(Player player, Dictionary<string, int> limits = null)
         {
-            // Destroyed Unity objects compare equal to null, so their stale entries are purged;
-            // hand-interaction records older than 10 seconds are dropped too.
-            foreach (var key in _pending.Keys.Where(k => k == null).ToList()) _pending.Remove(key);
+            // Destroyed Unity objects compare equal to null, so their stale entries are purged, as
+            // are requests left unanswered past OwnershipTimeout; hand-interaction records older
+            // than 10 seconds are dropped too.
+            foreach (var key in _pending.Keys.Where(k => k == null || Time.unscaledTime - _pending[k].Sent >= _cfg.OwnershipTimeout.Value).ToList()) _pending.Remove(key);
             foreach (var key in _manual.Keys.Where(k => k == null || Time.unscaledTime - _manual[k] > 10f).ToList()) _manual.Remove(key);
             _queue.Clear(); _approved.Clear(); _current = null;
             // The limits are copied, so later changes by the caller do not affect this pass.
