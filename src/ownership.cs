@@ -43,8 +43,8 @@ namespace PackRat
         private Harmony _harmony;
         /// <summary>
         /// _pending outlives a pass: entries go when an answer arrives or Begin purges destroyed
-        /// chests and requests older than OwnershipTimeout, so late answers can still be matched. _manual holds the time of each
-        /// hand interaction with a chest.
+        /// chests and requests older than OwnershipTimeout, so late answers can still be matched.
+        /// _manual holds the time of each hand interaction with a chest.
         /// </summary>
         private readonly Dictionary<Container, Request> _pending = new Dictionary<Container, Request>();
         private readonly Dictionary<Container, float> _manual = new Dictionary<Container, float>();
