@@ -68,12 +68,12 @@ public sealed class Items
         // Integer division floors, and Max keeps a one-wide side at 1.
         int width = Math.Max(1, game.W / 2), height = Math.Max(1, game.H / 2);
 
-        // A non-square size that halves to a square rounds its longer side up,
-        // so it stays the longer one.
+        // A non-square size that halves to a square gets one cell more on its longer side,
+        // so it stays the longer one: an odd side rounds up, and a 2x1 keeps its size.
         if (width == height && game.W > game.H)
-            width = (game.W + 1) / 2;
+            width = height + 1;
         else if (width == height && game.H > game.W)
-            height = (game.H + 1) / 2;
+            height = width + 1;
         return new(width, height);
     }
 
