@@ -145,7 +145,7 @@ namespace PackRat.Core
             var cats = new Dictionary<Category, CategoryRule>();
             var rows = new Dictionary<int, GridRow>();
             // The shorthand keys are read first. The "storage" key sets one scale on all four
-            // storage categories.
+            // storage categories. A "cats" entry without "x" keeps the shorthand scale.
             if (Json.Number(scale?["bag"]) is double bag)
                 cats[Category.Bags] = new(ClampScale(bag), null, null);
             if (Json.Number(scale?["vehicle"]) is double vehicle)
@@ -156,7 +156,8 @@ namespace PackRat.Core
             if (root["cats"] is JsonObject catsNode)
                 foreach (var (key, value) in catsNode)
                     if (Categories.TryParse(key, out var category) && value is JsonObject max)
-                        cats[category] = new(Json.Number(max["x"]) is double x ? ClampScale(x) : 1, Cells(max["w"]), Cells(max["h"]));
+                        cats[category] = new(Json.Number(max["x"]) is double x ? ClampScale(x)
+                            : cats.GetValueOrDefault(category)?.Scale ?? 1, Cells(max["w"]), Cells(max["h"]));
             // Empty rules are removed, so they behave exactly like absent ones.
             foreach (var category in Categories.All)
                 if (cats.TryGetValue(category, out var r) && r.IsEmpty)
