@@ -157,7 +157,7 @@ namespace PackRat.Core
                 foreach (var (key, value) in catsNode)
                     if (Categories.TryParse(key, out var category) && value is JsonObject max)
                         cats[category] = new(Json.Number(max["x"]) is double x ? ClampScale(x)
-                            : cats.GetValueOrDefault(category)?.Scale ?? 1, Cells(max["w"]), Cells(max["h"]));
+                            : cats.GetValueOrDefault(category, CategoryRule.None).Scale, Cells(max["w"]), Cells(max["h"]));
             // Empty rules are removed, so they behave exactly like absent ones.
             foreach (var category in Categories.All)
                 if (cats.TryGetValue(category, out var r) && r.IsEmpty)
