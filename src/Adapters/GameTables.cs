@@ -152,12 +152,12 @@ internal static class GameTables
     // the game's own numbers.
     private static string WriteOverweight(ConfigManager config, TableSettings settings)
     {
-        var settings_ = config._Config_GlobalSetting_Dict;
+        var globals = config._Config_GlobalSetting_Dict;
         var effects = config._Config_Effect_Dict;
         string? key = GameKey.Key_GlobalSetting_BagOverweight;
         // Both early returns leave the threshold and the slowdown untouched. When both are
         // missing, only the threshold message is returned.
-        if (settings_ == null || key == null || !settings_.TryGetValue(key, out var setting) || setting == null)
+        if (globals == null || key == null || !globals.TryGetValue(key, out var setting) || setting == null)
             return "the overweight threshold is not in the table, the slowdown is the game's";
         if (effects == null || !effects.TryGetValue(OverweightEffectId, out var effect) || effect == null)
             return "the overweight slowdown is not in the table, the slowdown is the game's";

@@ -111,8 +111,8 @@ namespace PackRat.Adapters {
                 var size = item._ItemSize_k__BackingField;
                 // Only items still at the old table size change, so running again leaves already
                 // resized items alone.
-                if (size.x != sizes.Item1.W || size.y != sizes.Item1.H) continue;
-                item._ItemSize_k__BackingField = new UnityEngine.Vector2Int(sizes.Item2.W, sizes.Item2.H);
+                if (size.x != sizes.Old.W || size.y != sizes.Old.H) continue;
+                item._ItemSize_k__BackingField = new UnityEngine.Vector2Int(sizes.New.W, sizes.New.H);
                 Touched.Add(item._OwnerId_k__BackingField);
                 n++;
             }
@@ -136,11 +136,11 @@ namespace PackRat.Adapters {
 
                 // The shopping-bag limits are refreshed on every agent and are not counted; slots
                 // are width times height, so a 4 by 5 size gives 20.
-                var creating = AgentTools.GetAgentComponent<BagStateComponent>(agent);
-                if (creating != null && bags.TryGetValue(DoorBoxBagId, out var box) && box != null) {
-                    creating._BagBurden_k__BackingField = box._Burden_k__BackingField;
+                var bagState = AgentTools.GetAgentComponent<BagStateComponent>(agent);
+                if (bagState != null && bags.TryGetValue(DoorBoxBagId, out var box) && box != null) {
+                    bagState._BagBurden_k__BackingField = box._Burden_k__BackingField;
                     var size = box._Size_k__BackingField;
-                    if (size != null && size.Count >= 2) creating._MaxSlotCount_k__BackingField = size[0] * size[1];
+                    if (size != null && size.Count >= 2) bagState._MaxSlotCount_k__BackingField = size[0] * size[1];
                 }
             }
             return n;
