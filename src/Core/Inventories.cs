@@ -155,18 +155,18 @@ namespace PackRat.Core
                     cats[category] = new(ClampScale(storage), null, null);
             if (root["cats"] is JsonObject catsNode)
                 foreach (var (key, value) in catsNode)
-                    if (Categories.TryParse(key, out var category) && value is JsonObject max)
-                        cats[category] = new(Json.Number(max["x"]) is double x ? ClampScale(x)
-                            : cats.GetValueOrDefault(category, CategoryRule.None).Scale, Cells(max["w"]), Cells(max["h"]));
+                    if (Categories.TryParse(key, out var category) && value is JsonObject entry)
+                        cats[category] = new(Json.Number(entry["x"]) is double x ? ClampScale(x)
+                            : cats.GetValueOrDefault(category, CategoryRule.None).Scale, Cells(entry["w"]), Cells(entry["h"]));
             // Empty rules are removed, so they behave exactly like absent ones.
             foreach (var category in Categories.All)
                 if (cats.TryGetValue(category, out var r) && r.IsEmpty)
                     cats.Remove(category);
-            if (root["rows"] is JsonObject items)
-                foreach (var (key, value) in items)
-                    if (Json.TryId(key, out var id) && value is JsonObject max)
+            if (root["rows"] is JsonObject rowsNode)
+                foreach (var (key, value) in rowsNode)
+                    if (Json.TryId(key, out var id) && value is JsonObject entry)
                     {
-                        var row = new GridRow(Cells(max["w"]), Cells(max["h"]), Json.Number(max["kg"]) is double kg
+                        var row = new GridRow(Cells(entry["w"]), Cells(entry["h"]), Json.Number(entry["kg"]) is double kg
                             ? Math.Clamp(kg, MinKg, MaxKg) : null);
                         if (!row.IsEmpty)
                             rows[id] = row;

@@ -3,6 +3,7 @@ namespace PackRat.Core;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -207,7 +208,7 @@ public sealed class Items
         var output = new JsonObject();
         // IDs are sorted and written culture-invariant, so the output is stable and TryId parses
         // it back.
-        foreach (var (id, rule) in System.Linq.Enumerable.OrderBy(rules, r => r.Key))
+        foreach (var (id, rule) in rules.OrderBy(r => r.Key))
             output[id.ToString(CultureInfo.InvariantCulture)] = write(rule);
         return output;
     }
