@@ -195,9 +195,9 @@ namespace PackRat
                 return "protected category: " + type;
             // Exclusions and the allowlist are tested against the localised display name, the raw
             // key and the drop prefab name, so a config entry may use any of the three.
-            string id = Display(i), keyName = Key(i), prefab = i.m_dropPrefab != null ? i.m_dropPrefab.name : "";
-            if (cfg.IsExcluded(id) || cfg.IsExcluded(keyName) || cfg.IsExcluded(prefab)) return "excluded by config";
-            if (cfg.UseAllowlist.Value && !cfg.Matches(id) && !cfg.Matches(keyName) && !cfg.Matches(prefab)) return "not on allowlist";
+            string display = Display(i), prefab = i.m_dropPrefab != null ? i.m_dropPrefab.name : "";
+            if (cfg.IsExcluded(display) || cfg.IsExcluded(key) || cfg.IsExcluded(prefab)) return "excluded by config";
+            if (cfg.UseAllowlist.Value && !cfg.Matches(display) && !cfg.Matches(key) && !cfg.Matches(prefab)) return "not on allowlist";
             return null;
         }
         public static bool Matches(ModConfig cfg, ItemDrop.ItemData i, HashSet<string> activeFoodKeys) { return ItemSkipReason(cfg, i, activeFoodKeys) == null; }
