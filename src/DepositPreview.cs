@@ -6,16 +6,12 @@
  * each call that the window should stay open and replans when asked to. Confirm stores the
  * selection, and TryTakeConfirmation returns it once, after blocking ends.
  */
-using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Reflection;
-using System.Reflection.Emit;
 using UnityEngine;
 
 namespace PackRat
@@ -300,8 +296,8 @@ namespace PackRat
                 GUILayout.Label("Deposit preview  |  "+_candidates+" candidate chest(s)",_muted,GUILayout.Height(25));
                 GUILayout.BeginHorizontal();
                 // Select all skips rows where nothing fits.
-                if(GUILayout.Button("Select all",GUILayout.Width(100))) foreach(var item in _rows) item.Selected=item.Fit>0;
-                if(GUILayout.Button("Select none",GUILayout.Width(100))) foreach(var item in _rows) item.Selected=false;
+                if(GUILayout.Button("Select all",GUILayout.Width(100))) foreach(var row in _rows) row.Selected=row.Fit>0;
+                if(GUILayout.Button("Select none",GUILayout.Width(100))) foreach(var row in _rows) row.Selected=false;
                 GUILayout.FlexibleSpace(); GUILayout.EndHorizontal();
                 GUILayout.BeginHorizontal(); GUILayout.Space(26); GUILayout.Label("ITEM",_muted); GUILayout.FlexibleSpace();
                 GUILayout.Label("HAVE",_number,GUILayout.Width(72)); GUILayout.Label("KEEP",_number,GUILayout.Width(82)); GUILayout.Label("DEPOSIT",_number,GUILayout.Width(90)); GUILayout.Space(18);
@@ -329,17 +325,17 @@ namespace PackRat
                     GUI.enabled=true; GUILayout.EndHorizontal();
                 }
                 GUILayout.EndScrollView();
-                bool oldPlannedOverride=_cfg.DepositProtectedItems.Value;
+                bool oldDepositProtected=_cfg.DepositProtectedItems.Value;
                 // The toggle writes the config setting at once, not on Confirm.
-                bool newPlannedOverride=GUILayout.Toggle(oldPlannedOverride," Disable Portal Material Protection (Applies to Pressing K)",GUILayout.Height(26));
-                if(newPlannedOverride!=oldPlannedOverride) {
+                bool newDepositProtected=GUILayout.Toggle(oldDepositProtected," Disable Portal Material Protection (Applies to Pressing K)",GUILayout.Height(26));
+                if(newDepositProtected!=oldDepositProtected) {
                     // Drops keyboard focus from any quantity field before the rows are rebuilt.
                     GUI.FocusControl(null);
-                    _cfg.SetDepositProtectedItems(newPlannedOverride);
+                    _cfg.SetDepositProtectedItems(newDepositProtected);
                     // Tick performs the replan; until then the Deposit button stays disabled.
                     _refreshRequested=true;
                 }
-                GUILayout.Label(newPlannedOverride ? "Keep amounts and protected slots are overridden until unchecked. Portal supplies may be stored. Active food and gear remain protected. Setting is saved even if you cancel." : "Keep amounts and protected slots are retained. Active food and gear remain protected. Setting applies to both shortcuts and is saved even if you cancel.",_muted,GUILayout.Height(46));
+                GUILayout.Label(newDepositProtected ? "Keep amounts and protected slots are overridden until unchecked. Portal supplies may be stored. Active food and gear remain protected. Setting is saved even if you cancel." : "Keep amounts and protected slots are retained. Active food and gear remain protected. Setting applies to both shortcuts and is saved even if you cancel.",_muted,GUILayout.Height(46));
                 GUILayout.Label("Estimates may change with chest space or ownership. The world is not paused.",_muted,GUILayout.Height(32));
                 int total=_rows.Sum(r=>r.Requested);
                 GUILayout.Label("Estimated deposit: "+total+" items",_body,GUILayout.Height(26));
