@@ -1,7 +1,6 @@
 using System;
 using ExiledToolkit.Game;
 using GameCore.HotUpdate.Battle.Logic;
-using HarmonyLib;
 using PackRat.Core;
 
 namespace PackRat.Adapters {

@@ -2,7 +2,6 @@ namespace PackRat.Core;
 
 using System;
 using System.Globalization;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 // Small readers over JsonNode: a missing, null or mistyped node yields null
