@@ -3,7 +3,6 @@
 // the plug-in to work on; the game's own logic is not rebuilt. Not the game.
 using System.Runtime.CompilerServices;
 using ExiledToolkit.Game;
-using GameCore.HotUpdate;
 using UnityEngine;
 using Il2Cpp = Il2CppSystem.Collections.Generic;
 
